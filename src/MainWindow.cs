@@ -19,6 +19,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -300,13 +301,26 @@ namespace RublocksClient
         }
 
         /// <summary>
-        /// Layers the game grid back to front in child order: viewport, shadow overlay, toolbar,
-        /// player list, health, camera buttons, then the notice. All of them share one cell and are
-        /// placed by alignment and margins.
+        /// Docks the menu at the top and the status bar at the bottom, and the game grid fills the
+        /// rest. The grid layers back to front in child order: viewport, shadow overlay, toolbar,
+        /// player list, health, camera buttons, toolbox, hotbar, chat box, then the notice. All of
+        /// them share one cell and are placed by alignment and margins.
         /// </summary>
         private UIElement BuildInterface()
         {
             var root = new DockPanel { LastChildFill = true };
+            var menu = new Menu { Items = {
+                new MenuItem { Header = "_File", Items = { MenuEntry("_New", NewPlace), MenuEntry("_Open...", OpenPlace),
+                    MenuEntry("_Save...", SavePlace), MenuEntry("E_xit", () => Close()) } },
+                new MenuItem { Header = "_View", Items = { MenuEntry("_Toolbox", ToggleToolbox), MenuEntry("_Player List", TogglePlayers),
+                    MenuEntry("_Reset Camera", ResetCamera), MenuEntry("_Fullscreen", ToggleFullscreen) } },
+                new MenuItem { Header = "_Game", Items = { MenuEntry("_Reset Character", () => KillCharacter(true)) } }
+            }};
+            DockPanel.SetDock(menu, Dock.Top);
+            root.Children.Add(menu);
+            var statusBar = new StatusBar { Items = { modeLabel, new Separator(), status } };
+            DockPanel.SetDock(statusBar, Dock.Bottom);
+            root.Children.Add(statusBar);
             var game = new Grid { Background = CreateSkyBrush() };
             gameSurface = game;
             game.Children.Add(viewport);
@@ -331,6 +345,19 @@ namespace RublocksClient
             cameraControls.VerticalAlignment = VerticalAlignment.Bottom;
             cameraControls.Margin = new Thickness(0, 0, 9, 9);
             game.Children.Add(cameraControls);
+            // The toolbox sits below the 23-high toolbar, and the chat box above the hotbar's
+            // 49-high row.
+            toolboxPanel.HorizontalAlignment = HorizontalAlignment.Left;
+            toolboxPanel.VerticalAlignment = VerticalAlignment.Top;
+            toolboxPanel.Margin = new Thickness(8, 31, 0, 0);
+            game.Children.Add(toolboxPanel);
+            hotbar.HorizontalAlignment = HorizontalAlignment.Center;
+            hotbar.VerticalAlignment = VerticalAlignment.Bottom;
+            game.Children.Add(hotbar);
+            chatInput.HorizontalAlignment = HorizontalAlignment.Left;
+            chatInput.VerticalAlignment = VerticalAlignment.Bottom;
+            chatInput.Margin = new Thickness(8, 0, 0, 57);
+            game.Children.Add(chatInput);
             placeholderNotice = BuildPlaceholderNotice();
             game.Children.Add(placeholderNotice);
             root.Children.Add(game);
@@ -436,8 +463,8 @@ namespace RublocksClient
         {
             return new StackPanel { Orientation = Orientation.Horizontal, Height = 23,
                 Children = {
-                    TopButton("Toolbox", () => { viewport.Focus(); }),
-                    TopButton("Edit Mode", () => { viewport.Focus(); }),
+                    TopButton("Toolbox", () => { ToggleToolbox(); viewport.Focus(); }),
+                    TopButton("Edit Mode", ToggleEditMode),
                     TopButton("Fullscreen", ToggleFullscreen),
                     TopButton("Exit", () => Close())
                 }};
@@ -454,6 +481,16 @@ namespace RublocksClient
                 FontStyle = FontStyles.Italic, FontSize = 12 };
             button.Click += delegate { action(); };
             return button;
+        }
+
+        /// <summary>
+        /// A menu item that runs the action when clicked.
+        /// </summary>
+        private MenuItem MenuEntry(string title, Action action)
+        {
+            var item = new MenuItem { Header = title };
+            item.Click += delegate { action(); };
+            return item;
         }
 
         /// <summary>
@@ -1206,13 +1243,22 @@ namespace RublocksClient
         }
 
         /// <summary>
-        /// Held keys go into the set for the frame loop, and Escape leaves fullscreen. Space jumps
-        /// only when grounded, with an upward speed of 11.5. Under rising gravity of 30 that peaks
-        /// about 2.2 units up after about 0.38 s.
+        /// Keys typed into the chat box are left to it. Otherwise held keys go into the set for the
+        /// frame loop, Escape leaves fullscreen, 1 to 6 pick the tools in hotbar order, and / opens
+        /// the chat box without typing the slash. Space jumps only when grounded, with an upward
+        /// speed of 11.5. Under rising gravity of 30 that peaks about 2.2 units up after about
+        /// 0.38 s.
         /// </summary>
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
+            if (chatInput.IsKeyboardFocused) return;
             keys.Add(e.Key);
+            if (e.Key >= Key.D1 && e.Key <= Key.D6)
+                ((Button)hotbar.Children[e.Key - Key.D1]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            if (e.Key == Key.OemQuestion)
+            {
+                chatInput.Visibility = Visibility.Visible; chatInput.Focus(); e.Handled = true;
+            }
             if (e.Key == Key.Escape && fullscreen) ToggleFullscreen();
             if (e.Key == Key.Space && grounded)
             {
