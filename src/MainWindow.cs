@@ -1155,7 +1155,10 @@ namespace RublocksClient
 
         /// <summary>
         /// Avatar parts are checked before bricks. In edit mode, Delete knocks a part off or
-        /// removes a brick (RemoveBrick keeps locked ones), and Select highlights a brick.
+        /// removes a brick (RemoveBrick keeps locked ones), and Select highlights a brick. Copy
+        /// stacks a copy of an unlocked brick on its top, Brick adds a 4 by 1.2 by 2 brick on the
+        /// top of the clicked one at the clicked point rounded to whole studs, Paint gives an
+        /// unlocked brick the next paint colour, and Move lifts an unlocked brick by its height.
         /// Otherwise a click on a part only reports its name. The event is always marked handled.
         /// </summary>
         private void OnLeftMouseDown(object sender, MouseButtonEventArgs e)
@@ -1176,6 +1179,35 @@ namespace RublocksClient
             {
                 if (activeTool == "Delete" && editMode) RemoveBrick(brick);
                 else if (activeTool == "Select" && editMode) SelectBrick(brick);
+                else if (activeTool == "Copy" && editMode && !brick.Locked)
+                {
+                    AddBrick(brick.Name, brick.Position + new Vector3D(0, brick.Size.Y, 0), brick.Size, brick.Color, false);
+                    SetStatus("Copied: " + brick.Name);
+                }
+                else if (activeTool == "Brick" && editMode)
+                {
+                    string name = "Brick " + brickCounter.ToString(CultureInfo.InvariantCulture);
+                    Vector3D size = new Vector3D(4, 1.2, 2);
+                    Point3D at = new Point3D(Math.Round(hit.PointHit.X), brick.Position.Y + brick.Size.Y / 2 + size.Y / 2, Math.Round(hit.PointHit.Z));
+                    AddBrick(name, at, size, paintColors[brickCounter % paintColors.Length], false);
+                    SetStatus("Added: " + name);
+                }
+                else if (activeTool == "Paint" && editMode && !brick.Locked)
+                {
+                    // A colour not in the list gives -1 here, so it moves on to the first.
+                    brick.Color = paintColors[(Array.IndexOf(paintColors, brick.Color) + 1) % paintColors.Length];
+                    brick.Model.Material = brick == selected ? SelectedMaterial(brick.Color) : BrickMaterial(brick.Color, brick.Size, brick.Locked);
+                    brick.Model.BackMaterial = brick.Model.Material;
+                    if (brick.StudModel != null) brick.StudModel.Material = brick.StudModel.BackMaterial = StudSurfaceMaterial(brick.Color, brick.Size);
+                    if (brick.InletModel != null) brick.InletModel.Material = brick.InletModel.BackMaterial = InletSurfaceMaterial(brick.Color, brick.Size);
+                    SetStatus("Painted: " + brick.Name);
+                }
+                else if (activeTool == "Move" && editMode && !brick.Locked)
+                {
+                    brick.Position.Y += brick.Size.Y;
+                    ApplyBrickTransform(brick);
+                    SetStatus("Moved: " + brick.Name);
+                }
             }
             e.Handled = true;
         }
