@@ -7,6 +7,7 @@
  * with null place text. PlaceBrick is the record the place format reads and writes.
  */
 using System;
+using System.Configuration;
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -18,7 +19,11 @@ namespace RublocksClient
 {
     public static class Program
     {
-        private const string SiteBaseUrl = "https://rublocks-2009-reconstruction.example";
+        /// <summary>
+        /// The place site; the appSettings key SiteBaseUrl in RublocksClient.exe.config points the
+        /// client at another address, such as the stand-in in stubs/site.
+        /// </summary>
+        private static readonly string SiteBaseUrl = ConfigurationManager.AppSettings["SiteBaseUrl"] ?? "https://rublocks-2009-reconstruction.example";
 
         private static bool TryGetPlaceId(string argument, out int placeId)
         {
