@@ -1406,10 +1406,11 @@ namespace RublocksClient
             playerPosition.Y += verticalVelocity * dt;
             double support;
             bool foundSupport = TryFindPlayerSupport(playerPosition, previousY, out support);
-            // A landing needs a support found no higher than 0.1 above the previous height,
-            // downward motion, feet reaching the top this frame, and a previous height at most 0.1
-            // below that top. This way the figure cannot snap up onto a top it is passing beneath.
-            if (foundSupport && verticalVelocity <= 0 && playerPosition.Y <= support && previousY >= support - .1)
+            // A landing needs a support found no higher than 0.45 above the previous height (the
+            // step Collides lets the figure walk into), downward motion, feet reaching the top this
+            // frame, and a previous height at most 0.45 below that top. This way the figure steps
+            // up onto low bricks but cannot snap up onto a higher top it is passing beneath.
+            if (foundSupport && verticalVelocity <= 0 && playerPosition.Y <= support && previousY >= support - .45)
             {
                 double impact = Math.Max(0, -verticalVelocity);
                 playerPosition.Y = support;
@@ -1445,7 +1446,7 @@ namespace RublocksClient
 
         /// <summary>
         /// Finds the highest top of a still brick under the rotated footprint that is no more than
-        /// 0.1 above the previous height. When no brick qualifies, the out value is negative
+        /// 0.45 above the previous height, the step height that Collides walks onto. When no brick qualifies, the out value is negative
         /// infinity and the result is false.
         /// </summary>
         private bool TryFindPlayerSupport(Point3D position, double previousY, out double support)
@@ -1456,7 +1457,7 @@ namespace RublocksClient
                 if (brick.Dynamic) continue;
                 if (!FootprintOverlaps(position, brick)) continue;
                 double top = brick.Position.Y + brick.Size.Y / 2;
-                if (top <= previousY + .1 && top > support) support = top;
+                if (top <= previousY + .45 && top > support) support = top;
             }
             return !double.IsNegativeInfinity(support);
         }
