@@ -1446,8 +1446,8 @@ namespace RublocksClient
 
         /// <summary>
         /// Finds the highest top of a still brick under the rotated footprint that is no more than
-        /// 0.45 above the previous height, the step height that Collides walks onto. When no brick qualifies, the out value is negative
-        /// infinity and the result is false.
+        /// 0.45 above the previous height, the step height that Collides walks onto. When no brick
+        /// qualifies, the out value is negative infinity and the result is false.
         /// </summary>
         private bool TryFindPlayerSupport(Point3D position, double previousY, out double support)
         {
