@@ -79,7 +79,6 @@ namespace RublocksClient
         public static bool TryParseBrick(string line, out PlaceBrick brick)
         {
             brick = new PlaceBrick();
-            if (line == null) return false;
             string[] fields = line.Split('|');
             if (fields.Length != 8) return false;
             double[] numbers = new double[6];
