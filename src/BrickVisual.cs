@@ -14,7 +14,7 @@ namespace RublocksClient
     public static class BrickVisual
     {
         /// <summary>
-        /// The direction the sunlight travels, down and away from the default camera; the
+        /// The direction the sunlight travels, down and toward the default camera; the
         /// directional light and the shadow renderer both use it, so shadows fall where the light
         /// comes from.
         /// </summary>

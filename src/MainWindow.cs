@@ -1984,6 +1984,7 @@ namespace RublocksClient
                 return;
             }
             currentPlace = data;
+            UpdatePlaceholderNotice();
             Title = "Rublocks - [" + Path.GetFileName(dialog.FileName) + "]";
             SetStatus("Place saved: " + dialog.FileName);
         }
