@@ -422,8 +422,8 @@ namespace RublocksClient
 
         /// <summary>
         /// A two-by-two grid with tilt up and zoom in on top, and tilt down and zoom out below.
-        /// Each button changes one camera value by a fixed step within its clamp and redraws the
-        /// camera at once.
+        /// Each button changes one camera value by a fixed step within its clamp, redraws the
+        /// camera at once and hands keyboard focus back to the 3D view.
         /// </summary>
         private FrameworkElement BuildCameraControls()
         {
@@ -455,7 +455,7 @@ namespace RublocksClient
                 FontSize = 15, Background = new SolidColorBrush(Color.FromArgb(185,255,255,255)),
                 BorderBrush = Brushes.DimGray, BorderThickness = new Thickness(1),
                 Clip = new EllipseGeometry(new Point(10.5,10.5),10.5,10.5) };
-            button.Click += delegate { action(); };
+            button.Click += delegate { action(); viewport.Focus(); };
             return button;
         }
 
@@ -1279,7 +1279,8 @@ namespace RublocksClient
         /// frame loop, Escape leaves fullscreen, 1 to 6 pick the tools in hotbar order, and / opens
         /// the chat box without typing the slash. Space jumps only when grounded, with an upward
         /// speed of 11.5. Under rising gravity of 30 that peaks about 2.2 units up after about
-        /// 0.38 s.
+        /// 0.38 s. While the 3D view has keyboard focus, the arrow keys and Space are marked
+        /// handled, so WPF does not move focus onto an overlay button or let one see them.
         /// </summary>
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
@@ -1296,6 +1297,7 @@ namespace RublocksClient
             {
                 verticalVelocity = 11.5; grounded = false;
             }
+            if (viewport.IsKeyboardFocused && (e.Key == Key.Space || (e.Key >= Key.Left && e.Key <= Key.Down))) e.Handled = true;
         }
 
         private void OnKeyUp(object sender, KeyEventArgs e) { keys.Remove(e.Key); }
