@@ -1198,8 +1198,16 @@ namespace RublocksClient
                     brick.Color = paintColors[(Array.IndexOf(paintColors, brick.Color) + 1) % paintColors.Length];
                     brick.Model.Material = brick == selected ? SelectedMaterial(brick.Color) : BrickMaterial(brick.Color, brick.Size, brick.Locked);
                     brick.Model.BackMaterial = brick.Model.Material;
-                    if (brick.StudModel != null) brick.StudModel.Material = brick.StudModel.BackMaterial = StudSurfaceMaterial(brick.Color, brick.Size);
-                    if (brick.InletModel != null) brick.InletModel.Material = brick.InletModel.BackMaterial = InletSurfaceMaterial(brick.Color, brick.Size);
+                    if (brick.StudModel != null)
+                    {
+                        brick.StudModel.Material = StudSurfaceMaterial(brick.Color, brick.Size);
+                        brick.StudModel.BackMaterial = brick.StudModel.Material;
+                    }
+                    if (brick.InletModel != null)
+                    {
+                        brick.InletModel.Material = InletSurfaceMaterial(brick.Color, brick.Size);
+                        brick.InletModel.BackMaterial = brick.InletModel.Material;
+                    }
                     SetStatus("Painted: " + brick.Name);
                 }
                 else if (activeTool == "Move" && editMode && !brick.Locked)
