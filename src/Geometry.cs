@@ -136,10 +136,11 @@ namespace RublocksClient {
         }
 
         /// <summary>
-        /// The axis is Y, and angles run from +X toward +Z. The side is built from `segments` quads
-        /// with radial normals, followed by two flat caps, with no texture coordinates. The vertex
-        /// count is 4*segments + 2 + 4*segments. With segments at 0, only the two cap centres are
-        /// added and no triangles.
+        /// The axis is Y, and angles run from +X toward +Z, which is clockwise as seen from above,
+        /// so each triangle lists its corners against that turn to face outward. The side is built
+        /// from `segments` quads with radial normals, followed by two flat caps, with no texture
+        /// coordinates. The vertex count is 4*segments + 2 + 4*segments. With segments at 0, only
+        /// the two cap centres are added and no triangles.
         /// </summary>
         public static MeshGeometry3D Cylinder(double radius, double height, int segments) {
             MeshGeometry3D mesh = new MeshGeometry3D();
@@ -159,8 +160,8 @@ namespace RublocksClient {
                 int q = mesh.Positions.Count;
                 mesh.Positions.Add(bottom0); mesh.Positions.Add(bottom1); mesh.Positions.Add(top1); mesh.Positions.Add(top0);
                 mesh.Normals.Add(n0); mesh.Normals.Add(n1); mesh.Normals.Add(n1); mesh.Normals.Add(n0);
-                mesh.TriangleIndices.Add(q); mesh.TriangleIndices.Add(q + 1); mesh.TriangleIndices.Add(q + 2);
-                mesh.TriangleIndices.Add(q); mesh.TriangleIndices.Add(q + 2); mesh.TriangleIndices.Add(q + 3);
+                mesh.TriangleIndices.Add(q); mesh.TriangleIndices.Add(q + 2); mesh.TriangleIndices.Add(q + 1);
+                mesh.TriangleIndices.Add(q); mesh.TriangleIndices.Add(q + 3); mesh.TriangleIndices.Add(q + 2);
             }
             // Each cap centre is added once and shared by all of that cap's triangles. The rim
             // points are added again below because the caps need vertical normals where the side
@@ -180,14 +181,14 @@ namespace RublocksClient {
                 int t1 = mesh.Positions.Count;
                 mesh.Positions.Add(new Point3D(Math.Cos(a1) * radius, half, Math.Sin(a1) * radius));
                 mesh.Normals.Add(new Vector3D(0, 1, 0));
-                mesh.TriangleIndices.Add(topCenter); mesh.TriangleIndices.Add(t0); mesh.TriangleIndices.Add(t1);
+                mesh.TriangleIndices.Add(topCenter); mesh.TriangleIndices.Add(t1); mesh.TriangleIndices.Add(t0);
                 int b0 = mesh.Positions.Count;
                 mesh.Positions.Add(new Point3D(Math.Cos(a0) * radius, -half, Math.Sin(a0) * radius));
                 mesh.Normals.Add(new Vector3D(0, -1, 0));
                 int b1 = mesh.Positions.Count;
                 mesh.Positions.Add(new Point3D(Math.Cos(a1) * radius, -half, Math.Sin(a1) * radius));
                 mesh.Normals.Add(new Vector3D(0, -1, 0));
-                mesh.TriangleIndices.Add(bottomCenter); mesh.TriangleIndices.Add(b1); mesh.TriangleIndices.Add(b0);
+                mesh.TriangleIndices.Add(bottomCenter); mesh.TriangleIndices.Add(b0); mesh.TriangleIndices.Add(b1);
             }
             mesh.Freeze();
             return mesh;
@@ -195,18 +196,20 @@ namespace RublocksClient {
 
         //Side wall of a cylinder between two angles, with texture coordinates spanning it.
         public static MeshGeometry3D CylinderDecal(double radius, double height, double startDegrees, double endDegrees, int segments) {
-            // Angles run linearly from startDegrees to endDegrees, and u runs from 0 to 1 over the
-            // same steps, so one texture stretches across the arc. Example: -30 to 30 with 4
-            // segments gives 15-degree steps at u = 0, 0.25, 0.5, 0.75, 1. Texture v is 1 along
-            // the bottom edge and 0 along the top. If endDegrees is less than startDegrees, the
-            // strip runs the other way round. Each segment has four vertices of its own.
+            // Angles run linearly from endDegrees at u=0 back to startDegrees at u=1, so one
+            // texture stretches across the arc. Angles turn from +X toward +Z, so running them
+            // backward faces the strip outward and keeps the texture unmirrored from outside.
+            // Example: -30 to 30 with 4 segments gives 30, 15, 0, -15 and -30 degrees at u = 0,
+            // 0.25, 0.5, 0.75, 1. Texture v is 1 along the bottom edge and 0 along the top. If
+            // endDegrees is less than startDegrees, the strip runs the other way round and faces
+            // inward. Each segment has four vertices of its own.
             MeshGeometry3D mesh = new MeshGeometry3D();
             double half = height / 2;
             double a0 = startDegrees * Math.PI / 180, a1 = endDegrees * Math.PI / 180;
             for (int i = 0; i < segments; i++) {
                 double u0 = (double)i / segments, u1 = (double)(i + 1) / segments;
-                double ta0 = a0 + (a1 - a0) * u0;
-                double ta1 = a0 + (a1 - a0) * u1;
+                double ta0 = a1 + (a0 - a1) * u0;
+                double ta1 = a1 + (a0 - a1) * u1;
                 Point3D bottom0 = new Point3D(Math.Cos(ta0) * radius, -half, Math.Sin(ta0) * radius);
                 Point3D bottom1 = new Point3D(Math.Cos(ta1) * radius, -half, Math.Sin(ta1) * radius);
                 Point3D top1 = new Point3D(Math.Cos(ta1) * radius, half, Math.Sin(ta1) * radius);

@@ -109,6 +109,22 @@ namespace RublocksClient
         }
 
         /// <summary>
+        /// True when every triangle's corners turn counterclockwise about the normal of its first
+        /// corner, so WPF shows the side that the normals point to as the front. Example: corners
+        /// (0,0,0), (1,0,0), (0,1,0) pass with normal +Z and fail with normal -Z.
+        /// </summary>
+        private static bool FacesOutward(MeshGeometry3D mesh)
+        {
+            for (int i = 0; i + 2 < mesh.TriangleIndices.Count; i += 3)
+            {
+                Point3D first = mesh.Positions[mesh.TriangleIndices[i]];
+                Vector3D turn = Vector3D.CrossProduct(mesh.Positions[mesh.TriangleIndices[i + 1]] - first, mesh.Positions[mesh.TriangleIndices[i + 2]] - first);
+                if (Vector3D.DotProduct(turn, mesh.Normals[mesh.TriangleIndices[i]]) <= 0) return false;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// WPF needs the thread that runs the Application to be single-threaded apartment.
         /// </summary>
         [STAThread]
@@ -129,7 +145,8 @@ namespace RublocksClient
                 // Exit codes: 2 box, 3 cylinder, 6 shadow, 4 place. A box needs at least 6 faces ×
                 // 4 vertices = 24 positions and 12 triangles × 3 = 36 indices.
                 if (box.Positions.Count < 24 || box.TriangleIndices.Count < 36) Environment.Exit(2);
-                if (cylinder.Positions.Count == 0 || cylinder.TriangleIndices.Count == 0) Environment.Exit(3);
+                if (cylinder.Positions.Count == 0 || cylinder.TriangleIndices.Count == 0 || !FacesOutward(cylinder)) Environment.Exit(3);
+                if (!FacesOutward(Geometry.CylinderDecal(0.5, 0.2, -30, 30, 4))) Environment.Exit(3);
                 if (!ShadowMapRenderer.SelfTest()) Environment.Exit(6);
                 if (!PlaceSelfTest()) Environment.Exit(4);
                 Console.WriteLine("Rublocks self-test passed.");
