@@ -960,10 +960,12 @@ namespace RublocksClient
             debris.Locked = false;
             debris.Dynamic = true;
             debris.RotationY = avatarRotation.Angle;
-            // Launch velocity in world axes, built from the part's local X so side parts fly
-            // outward and higher. Example: the Left Arm at local X -1.5 gets (-1.125, 2.775,
-            // 0.35), and the torso at X 0 gets (0, 2.4, 0.35).
-            debris.Velocity = new Vector3D(part.LocalPosition.X * 0.75, 2.4 + Math.Abs(part.LocalPosition.X) * 0.25, 0.35);
+            // Launch velocity in world axes, built from the part's local X turned by the avatar's
+            // facing so side parts fly outward and higher. Example: at the default 180 degrees
+            // the Left Arm at local X -1.5 gets (1.125, 2.775, 0.35), and the torso at X 0 gets
+            // (0, 2.4, 0.35).
+            Vector3D outward = AvatarLocalToWorld(new Point3D(part.LocalPosition.X, 0, 0)) - playerPosition;
+            debris.Velocity = new Vector3D(outward.X * 0.75, 2.4 + Math.Abs(part.LocalPosition.X) * 0.25, 0.35 + outward.Z * 0.75);
             // Replaces the avatar-local translation with a world rotate-then-translate transform
             // before the model joins scenery.
             ApplyBrickTransform(debris);
