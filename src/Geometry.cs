@@ -23,7 +23,7 @@ namespace RublocksClient {
         static int DivisionsFor(double span) {
             // Examples: span 3.2 rounds up to 4; span 0.5 gives 1, raised to 2; span 20 gives 20,
             // lowered to 8. A negative span counts by its size through Math.Abs.
-            int n = (int)Math.Ceiling(Math.Abs(span) / 1);
+            int n = (int)Math.Ceiling(Math.Abs(span));
             if (n < 2) n = 2;
             if (n > MaxFaceDivisions) n = MaxFaceDivisions;
             return n;
@@ -32,39 +32,40 @@ namespace RublocksClient {
         /// <summary>
         /// Each of the six sides gets its own vertices, so corners are repeated and every side
         /// keeps one flat normal. The u divisions follow the edge running from a to b and the v
-        /// divisions the edge from a to d. Example: sx=2, sy=4, sz=1 gives dxy=2, dyy=4 and dzz=2
-        /// (1 raised to 2), so the front side has 3 by 5 = 15 vertices.
+        /// divisions the edge from a to d. Example: sx=2, sy=4, sz=1 gives divisionsX=2,
+        /// divisionsY=4 and divisionsZ=2 (1 raised to 2), so the front side has 3 by 5 = 15
+        /// vertices.
         /// </summary>
         public static MeshGeometry3D Box(double sx, double sy, double sz) {
             double hx = sx / 2, hy = sy / 2, hz = sz / 2;
-            int dxy = DivisionsFor(sx), dyy = DivisionsFor(sy), dzz = DivisionsFor(sz);
+            int divisionsX = DivisionsFor(sx), divisionsY = DivisionsFor(sy), divisionsZ = DivisionsFor(sz);
             MeshGeometry3D mesh = new MeshGeometry3D();
             // For every side, the corners a, b, c, d run counterclockwise as seen from outside, so
             // the a, b, c winding in AddFace makes each triangle face outward.
             AddFace(mesh,
                 new Point3D(-hx, -hy, hz), new Point3D(hx, -hy, hz),
                 new Point3D(hx, hy, hz), new Point3D(-hx, hy, hz),
-                new Vector3D(0, 0, 1), dxy, dyy);
+                new Vector3D(0, 0, 1), divisionsX, divisionsY);
             AddFace(mesh,
                 new Point3D(hx, -hy, -hz), new Point3D(-hx, -hy, -hz),
                 new Point3D(-hx, hy, -hz), new Point3D(hx, hy, -hz),
-                new Vector3D(0, 0, -1), dxy, dyy);
+                new Vector3D(0, 0, -1), divisionsX, divisionsY);
             AddFace(mesh,
                 new Point3D(-hx, -hy, -hz), new Point3D(-hx, -hy, hz),
                 new Point3D(-hx, hy, hz), new Point3D(-hx, hy, -hz),
-                new Vector3D(-1, 0, 0), dzz, dyy);
+                new Vector3D(-1, 0, 0), divisionsZ, divisionsY);
             AddFace(mesh,
                 new Point3D(hx, -hy, hz), new Point3D(hx, -hy, -hz),
                 new Point3D(hx, hy, -hz), new Point3D(hx, hy, hz),
-                new Vector3D(1, 0, 0), dzz, dyy);
+                new Vector3D(1, 0, 0), divisionsZ, divisionsY);
             AddFace(mesh,
                 new Point3D(-hx, hy, hz), new Point3D(hx, hy, hz),
                 new Point3D(hx, hy, -hz), new Point3D(-hx, hy, -hz),
-                new Vector3D(0, 1, 0), dxy, dzz);
+                new Vector3D(0, 1, 0), divisionsX, divisionsZ);
             AddFace(mesh,
                 new Point3D(-hx, -hy, -hz), new Point3D(hx, -hy, -hz),
                 new Point3D(hx, -hy, hz), new Point3D(-hx, -hy, hz),
-                new Vector3D(0, -1, 0), dxy, dzz);
+                new Vector3D(0, -1, 0), divisionsX, divisionsZ);
             mesh.Freeze();
             return mesh;
         }
