@@ -530,7 +530,7 @@ namespace RublocksClient
             double bias = Math.Max(MinimumDepthBias, texelWorldSize * DepthBiasTexels * slopeScale);
             // This is constant per triangle, so each fragment needs only one multiply by its
             // shadowed fraction.
-            double alphaScale = (double)MaximumAlpha * shadowAmount;
+            double alphaScale = MaximumAlpha * shadowAmount;
             for (int py = minY; py <= maxY; py++)
             {
                 double wBc = wBcRow, wCa = wCaRow;
@@ -565,16 +565,16 @@ namespace RublocksClient
                                     // Reciprocating the blended 1/depth recovers the
                                     // perspective-correct camera depth, which undoes the
                                     // per-vertex division of the light attributes.
-                                    double depth0 = 1.0 / invDepth;
-                                    double mapX = (wBc * lightAX + wCa * lightBX + wAb * lightCX) * depth0;
-                                    double mapY = (wBc * lightAY + wCa * lightBY + wAb * lightCY) * depth0;
+                                    double fragmentDepth = 1.0 / invDepth;
+                                    double mapX = (wBc * lightAX + wCa * lightBX + wAb * lightCX) * fragmentDepth;
+                                    double mapY = (wBc * lightAY + wCa * lightBY + wAb * lightCY) * fragmentDepth;
                                     // The bias is subtracted so a surface compared with its own
                                     // stored depth does not count as lying behind itself.
-                                    double worldDepth = (wBc * depthA + wCa * depthB + wAb * depthC) * depth0 - bias;
-                                    double visibility = ShadowFraction(mapX, mapY, worldDepth);
+                                    double worldDepth = (wBc * depthA + wCa * depthB + wAb * depthC) * fragmentDepth - bias;
+                                    double shadowedFraction = ShadowFraction(mapX, mapY, worldDepth);
                                     // Rounded to the nearest byte: with shadowAmount 1 and 5 of 9
                                     // taps shadowed, 60·0.556 + 0.5 = 33.8 gives 33.
-                                    byte alpha = (byte)(alphaScale * visibility + 0.5);
+                                    byte alpha = (byte)(alphaScale * shadowedFraction + 0.5);
                                     pixels[pixelIndex + 3] = alpha;
                                     // Zero-alpha fragments are not counted, so a lit fragment on a
                                     // shadowable surface adds nothing.
