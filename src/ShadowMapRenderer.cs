@@ -342,10 +342,9 @@ namespace RublocksClient
                 ScreenVertex projected;
                 if (!ProjectToCamera(corner, cameraPosition, cameraRight, cameraUp, cameraForward, tanHalfX, tanHalfY, out projected))
                 {
-                    // A corner behind the near plane: fall back to the whole frame.
+                    // A corner behind the near plane cannot be projected, which makes the rectangle
+                    // unbounded on screen, so the whole frame is used.
                     scissorMinX = 0; scissorMaxX = width - 1;
-                    // One corner that cannot be projected makes the rectangle unbounded on screen,
-                    // so the whole frame is used.
                     scissorMinY = 0; scissorMaxY = height - 1;
                     return;
                 }
@@ -814,10 +813,9 @@ namespace RublocksClient
             // empty shadow and a frame shadowed everywhere.
             if (renderer.LastShadowedPixelCount <= 20 || renderer.LastShadowedPixelCount >= 12000) return false;
 
-            // The shadow must have a fully dark core and a softened edge.
+            // The shadow must have both a fully dark core (alpha 60) and a softened, filtered edge
+            // (alpha between 1 and 59).
             int fullAlpha = 0;
-            // Both a fully dark core (alpha 60) and a filtered edge (alpha between 1 and 59) must
-            // appear.
             int partialAlpha = 0;
             for (int index = 3; index < result.Length; index += 4)
             {
@@ -841,11 +839,10 @@ namespace RublocksClient
             groundOnly.Add(new ShadowTriangle(groundA, groundD, groundC, up, false));
             ShadowMapRenderer groundRenderer = new ShadowMapRenderer();
             groundRenderer.Render(groundOnly, camera, new Vector3D(0.62, -0.78, -0.55), 200, 120);
-            // Then the ground is given a downward normal, so its facing is negative and its
-            // shadowAmount is 0.
             if (groundRenderer.LastShadowedPixelCount != 0) return false;
 
-            // A ground facing away from the light receives no shadow.
+            // A ground facing away from the light receives no shadow: the ground is given a
+            // downward normal, so its facing is negative and its shadowAmount is 0.
             List<ShadowTriangle> flipped = new List<ShadowTriangle>();
             // The count also includes the roof's own fragments, so this check also needs the depth
             // bias to keep the roof from shadowing itself.
