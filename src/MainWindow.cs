@@ -624,21 +624,21 @@ namespace RublocksClient
         /// </summary>
         private void PopulateAvatar(Model3DGroup group)
         {
-            Color head = Color.FromRgb(245,205,48);
+            Color headColor = Color.FromRgb(245,205,48);
             Color bodyColor = Color.FromRgb(166,166,166);
             Color legColor = Color.FromRgb(129,142,49);
             GeometryModel3D headModel = new GeometryModel3D();
             headModel.Geometry = Geometry.ClassicHeadMesh();
-            headModel.Material = HeadMaterial(head);
+            headModel.Material = HeadMaterial(headColor);
             headModel.BackMaterial = headModel.Material;
             headModel.Transform = new TranslateTransform3D(0,4.65,0);
             group.Children.Add(headModel);
             // The head uses its own mesh, so the size registered here is what debris physics and
             // collision use for the head once it is detached.
-            RegisterAvatarPart(group, "Head", headModel, null, null, new Point3D(0,4.65,0), new Vector3D(1.72,1.55,1.3), head);
+            RegisterAvatarPart(group, "Head", headModel, null, null, new Point3D(0,4.65,0), new Vector3D(1.72,1.55,1.3), headColor);
             AddAvatarBoxPart(group,"Torso",new Point3D(0,3,0),new Vector3D(2,2,1),bodyColor);
-            AddAvatarBoxPart(group,"Left Arm",new Point3D(-1.5,3,0),new Vector3D(1,2,1),head);
-            AddAvatarBoxPart(group,"Right Arm",new Point3D(1.5,3,0),new Vector3D(1,2,1),head);
+            AddAvatarBoxPart(group,"Left Arm",new Point3D(-1.5,3,0),new Vector3D(1,2,1),headColor);
+            AddAvatarBoxPart(group,"Right Arm",new Point3D(1.5,3,0),new Vector3D(1,2,1),headColor);
             AddAvatarBoxPart(group,"Left Leg",new Point3D(-.5,1,0),new Vector3D(1,2,1),legColor);
             AddAvatarBoxPart(group,"Right Leg",new Point3D(.5,1,0),new Vector3D(1,2,1),legColor);
         }
@@ -871,7 +871,7 @@ namespace RublocksClient
             }
             if (baseplate == null) return;
             double height = baseplate.Size.Y;
-            Point3D at = new Point3D(baseplate.Position.X,baseplate.Position.Y,baseplate.Position.Z);
+            Point3D at = baseplate.Position;
             baseplate.Locked = false;
             RemoveBrick(baseplate);
             Brick rebuilt = AddBrick("Baseplate",at,new Vector3D(size.X,height,size.Z),color,true);
@@ -1483,8 +1483,8 @@ namespace RublocksClient
             // The first test compares the footprint's axis-aligned half extents with the brick's.
             // Example: at 180 degrees those half extents are 1 and 0.5, at 90 degrees they are 0.5
             // and 1, and at 45 degrees about 1.06 each.
-            double bodyHalfX = 1.0 * cos + 0.5 * sin;
-            double bodyHalfZ = 1.0 * sin + 0.5 * cos;
+            double bodyHalfX = halfX * cos + halfZ * sin;
+            double bodyHalfZ = halfX * sin + halfZ * cos;
             double brickHalfX = brick.Size.X / 2, brickHalfZ = brick.Size.Z / 2;
             double dx = Math.Abs(brick.Position.X - position.X);
             double dz = Math.Abs(brick.Position.Z - position.Z);
@@ -1877,7 +1877,7 @@ namespace RublocksClient
                 {
                     Matrix transform = source.CompositionTarget.TransformFromDevice;
                     topLeft = transform.Transform(topLeft);
-                    bottomRight = source.CompositionTarget.TransformFromDevice.Transform(bottomRight);
+                    bottomRight = transform.Transform(bottomRight);
                 }
                 return new Rect(topLeft, bottomRight);
             }
