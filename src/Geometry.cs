@@ -325,11 +325,11 @@ namespace RublocksClient {
             MeshGeometry3D mesh = new MeshGeometry3D();
             double hx = sx / 2, hy = sy / 2, hz = sz / 2;
             for (int lat = 0; lat <= latitudeSegments; lat++) {
-                double lat0 = -Math.PI / 2 + Math.PI * lat / latitudeSegments;
-                double cosLat = Math.Cos(lat0), sinLat = Math.Sin(lat0);
+                double latitudeAngle = -Math.PI / 2 + Math.PI * lat / latitudeSegments;
+                double cosLat = Math.Cos(latitudeAngle), sinLat = Math.Sin(latitudeAngle);
                 for (int lon = 0; lon <= longitudeSegments; lon++) {
-                    double lon0 = 2 * Math.PI * lon / longitudeSegments;
-                    Vector3D direction = new Vector3D(cosLat * Math.Cos(lon0), sinLat, cosLat * Math.Sin(lon0));
+                    double longitudeAngle = 2 * Math.PI * lon / longitudeSegments;
+                    Vector3D direction = new Vector3D(cosLat * Math.Cos(longitudeAngle), sinLat, cosLat * Math.Sin(longitudeAngle));
                     // Pulls the unit-sphere direction in along its own ray until the sum of
                     // |coordinate|^power equals 1. Example: with power 2 the sum is already 1, the
                     // scale is 1, and the result is an ellipsoid; a larger power gives a flatter,
